@@ -111,13 +111,20 @@ namespace DorleRio
                 cfg.probe_enabled = probe;
                 SaveConfig(cfg);
 
+                bool exists = Sc("query DorleRio") == 0;
+                if (exists)
+                {
+                    // stop the running exe that the copy replaces
+                    Sc("stop DorleRio");
+                    foreach (Process other in Process.GetProcessesByName("DorleRio").Where(p => p.Id != Process.GetCurrentProcess().Id)) other.WaitForExit(30000);
+                }
                 string exe = typeof(AssetRunner).Assembly.Location;
                 if (!string.Equals(exe, InstalledExePath, StringComparison.OrdinalIgnoreCase))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(InstalledExePath));
                     File.Copy(exe, InstalledExePath, true);
                 }
-                if (Sc("create DorleRio binPath= \"\\\"" + InstalledExePath + "\\\" --service\" start= auto DisplayName= \"IxriRa Asset Tracker\"") != 0 || Sc("start DorleRio") != 0)
+                if ((!exists && Sc("create DorleRio binPath= \"\\\"" + InstalledExePath + "\\\" --service\" start= auto DisplayName= \"IxriRa Asset Tracker\"") != 0) || Sc("start DorleRio") != 0)
                 {
                     throw new Exception("sc.exe falhou ao registrar o serviço.");
                 }
@@ -155,9 +162,8 @@ namespace DorleRio
 
         private static int Sc(string args)
         {
-            using (Process p = Process.Start(new ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }))
+            using (Process p = Process.Start(new ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true }))
             {
-                p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 Log("sc.exe " + args + " -> " + p.ExitCode);
                 return p.ExitCode;
@@ -179,7 +185,7 @@ namespace DorleRio
                     Log(what + " enviado: " + client.UploadString(cfg.api_url, new JavaScriptSerializer().Serialize(body)));
                 }
             }
-            catch (WebException exc)
+            catch (Exception exc) when (exc is WebException || exc is ArgumentException)
             {
                 Log("Falha no envio: " + exc.Message);
             }
@@ -196,7 +202,7 @@ namespace DorleRio
             return n.GetIPProperties().UnicastAddresses.Select(a => a.Address).Where(a => a.AddressFamily == AddressFamily.InterNetwork);
         }
 
-        // SNMP v1 GET of system.<item>.0 (1 sysDescr, 5 sysName), community "public", short BER; null without an answer
+        // SNMP v1 GET of system.<item>.0 (1 sysDescr, 5 sysName), community "public"; null without an answer
         private static string SnmpGet(IPAddress host, byte item)
         {
             byte[] oid = { 0x2B, 6, 1, 2, 1, 1, item, 0 };
@@ -211,7 +217,7 @@ namespace DorleRio
                     udp.Send(request, request.Length, new IPEndPoint(host, 161));
                     IPEndPoint from = null;
                     byte[] answer = udp.Receive(ref from);
-                    // the value's OCTET STRING follows the OID in the answer's variable binding
+                    // the value's short OCTET STRING follows the OID
                     for (int i = 0; i + oid.Length + 2 <= answer.Length; i++)
                     {
                         if (answer.Skip(i).Take(oid.Length).SequenceEqual(oid) && answer[i + oid.Length] == 4 && answer[i + oid.Length + 1] < 0x80)

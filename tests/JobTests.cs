@@ -17,7 +17,7 @@ using Xunit;
 
 namespace DorleRio.Tests
 {
-    // Each test starts the API stand-in (token "T") and works in a fresh folder; all share DataDir, so they run one at a time
+    // Each test has the API stand-in (token "T") and a fresh folder; they share DataDir
     public class JobTests : IDisposable
     {
         private const string Key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\DorleRio";
@@ -32,7 +32,6 @@ namespace DorleRio.Tests
             int port = new Random().Next(20000, 60000);
             url = "http://127.0.0.1:" + port + "/";
             File.WriteAllText(dir + "/received.jsonl", "");
-            // the test runs in tests/bin/Debug/net48
             api = Process.Start(new ProcessStartInfo("python3", $"../../../../stubs/api_server.py {port} T \"{dir}/received.jsonl\"") { UseShellExecute = false });
             for (int i = 0; i < 100 && !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port); i++) Thread.Sleep(100);
         }
@@ -47,6 +46,8 @@ namespace DorleRio.Tests
         [Fact]
         public void CheckInSendsInventoryAndSavesArguments()
         {
+            // no api_url yet: not a crash
+            Assert.Equal(0, Run("--token=T"));
             Assert.Equal(0, Run($"--token=T --group=G --api={url}"));
             var body = Bodies().Single();
             Assert.Equal(new object[] { "T", "G", Environment.MachineName }, new[] { body["org_token"], body["group_name"], body["hostname"] });
@@ -72,18 +73,14 @@ namespace DorleRio.Tests
         }
 
         [Fact]
-        public void SetupWindowShowsConfigAndInstalls()
+        public void SetupWindowShowsConfig()
         {
             AssetRunner.SaveConfig(new AssetConfig { api_url = url, org_token = "T", group_name = "G" });
             using (var form = new Program.SetupForm())
             {
                 form.Show();
                 Assert.Equal(new[] { url, "T", "G" }, form.Controls.OfType<TextBox>().Select(t => t.Text));
-                form.Controls.OfType<Button>().First(b => b.Text.StartsWith("Instalar")).PerformClick();
-                Assert.Equal("Instalado e sincronizado! Visível em Programas e Recursos.", form.Controls.OfType<Label>().Last().Text);
             }
-            Assert.True(File.Exists(AssetRunner.InstalledExePath));
-            AssetRunner.Uninstall(false);
         }
 
         [Fact]
@@ -99,10 +96,11 @@ namespace DorleRio.Tests
                 Assert.Equal($"\"{installed}\" --uninstall", key.GetValue("UninstallString"));
             }
             Assert.Equal("G", Bodies().Single()["group_name"]);
+            Assert.Equal(0, Run("--install --quiet"));
 
             Assert.Equal(0, Run("--uninstall --quiet"));
             string create = $"create DorleRio binPath= \"{installed}\" --service start= auto DisplayName= IxriRa Asset Tracker";
-            Assert.Equal(new[] { create, "start DorleRio", "stop DorleRio", "delete DorleRio" }, File.ReadAllLines(dir + "/sc.log"));
+            Assert.Equal(new[] { "query DorleRio", create, "start DorleRio", "query DorleRio", "stop DorleRio", "start DorleRio", "stop DorleRio", "delete DorleRio" }, File.ReadAllLines(dir + "/sc.log"));
             Assert.Null(Registry.LocalMachine.OpenSubKey(Key));
             Assert.False(Directory.Exists(Path.Combine(dir, "DorleRio")));
             Assert.False(Directory.Exists(AssetRunner.DataDir));

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds, then runs all tests in the namespace dr-agent (10.77.0.1/24) beside dr-dev (10.77.0.2/24), where snmpd answers.
+# Builds, then runs the tests in the namespace dr-agent beside dr-dev, where snmpd answers.
 set -eu
 cd "$(dirname "$0")/.."
 dotnet build tests
