@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using System.Drawing;
-using Microsoft.Win32;
 
 namespace DorleRio
 {
