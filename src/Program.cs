@@ -23,7 +23,7 @@ namespace DorleRio
             string mode = args[0].ToLowerInvariant();
 
             // argument flags
-            bool anyShowUi = Array.Exists(args, a => a.Equals("--ui", StringComparison.OrdinalIgnoreCase));
+            bool showUi = Array.Exists(args, a => a.Equals("--ui", StringComparison.OrdinalIgnoreCase));
             bool quietMode = Array.Exists(args, a => a.Equals("--quiet", StringComparison.OrdinalIgnoreCase));
 
             // if running as a real Windows SCM service
@@ -35,7 +35,7 @@ namespace DorleRio
 
             if (mode == "--uninstall")
             {
-                return AssetRunner.Uninstall(anyShowUi || !quietMode);
+                return AssetRunner.Uninstall(showUi || !quietMode);
             }
 
             if (mode == "--install")
@@ -204,7 +204,7 @@ namespace DorleRio
                         "IxriRa Asset Tracker", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 };
 
-                var btnUn = new Button
+                var btnUninstall = new Button
                 {
                     Text = "Remover",
                     Location = new Point(365, 218),
@@ -214,7 +214,7 @@ namespace DorleRio
                     FlatStyle = FlatStyle.Flat,
                     Enabled = File.Exists(AssetRunner.InstalledExePath) || Directory.Exists(AssetRunner.DataDir)
                 };
-                btnUn.Click += (s, e) =>
+                btnUninstall.Click += (s, e) =>
                 {
                     AssetRunner.Uninstall(true);
                     lblStatus.Text = "Desinstalação iniciada.";
@@ -228,7 +228,7 @@ namespace DorleRio
                     AutoSize = true
                 };
 
-                this.Controls.AddRange(new Control[] { lblTitle, lblDesc, lblApi, txtApi, lblToken, txtToken, lblGroup, txtGroup, chkProbe, btnInstall, btnCheckIn, btnUn, lblStatus });
+                this.Controls.AddRange(new Control[] { lblTitle, lblDesc, lblApi, txtApi, lblToken, txtToken, lblGroup, txtGroup, chkProbe, btnInstall, btnCheckIn, btnUninstall, lblStatus });
             }
         }
     }
